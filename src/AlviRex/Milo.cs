@@ -9,6 +9,9 @@ using UnityEngine.InputSystem;
 
 namespace AlviRex;
 
+/// <summary>Vitesse du texte de Milo.</summary>
+internal enum TextSpeed { Normal, Rapide, Instantane }
+
 /// <summary>
 /// MILO : la boîte de dialogue. Un bloc centré au-dessus du joueur, les lettres
 /// qui défilent une par une, un son toutes les 3 lettres, et la voix "TALK" d'AudioManager.

@@ -95,6 +95,31 @@ namespace AlviRex
         }
     }
 
+    // Un bloc cassé par le joueur compte pour le premier objectif.
+    [HarmonyX.HarmonyPatch(typeof(BlockManager), nameof(BlockManager.ModifyTileDurability))]
+    internal static class BlocksPatch
+    {
+        /// <summary>
+        /// Counts a tile that the player damaged and that is now gone or at health 0 or below.
+        /// </summary>
+        static void Postfix(BlockManager __instance, Vector3Int position, Driller driller, bool __result)
+        {
+            if (!Rules.On || !__result || !driller.IsPlayer()) return;
+            var tile = __instance.GetTile(position);
+            if (tile == null || tile.health <= 0) Progress.Blocks++;
+        }
+    }
+
+    // Choisir une perk valide le dernier objectif.
+    [HarmonyX.HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.ChoosePerk))]
+    internal static class PerkPatch
+    {
+        static void Postfix()
+        {
+            if (Rules.On) Progress.PerkChosen = true;
+        }
+    }
+
     [HarmonyX.HarmonyPatch(typeof(Player), nameof(Player.GiveResource))]
     internal static class MinedPatch
     {

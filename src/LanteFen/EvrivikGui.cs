@@ -131,7 +131,7 @@ namespace LanteFen
         }
 
         // Zone de saisie avec cadre.
-        public static void DrawField(Rect r, bool focused)
+        public static void DrawField(Rect r, bool focused = false)
         {
             GUI.Box(r, "", Field);
             DrawFrame(r, focused);
@@ -220,7 +220,7 @@ namespace LanteFen
 
         // Bouton du style du jeu : plat, coins nets, bordure fine, marque claire
         // à gauche quand actif, bordure bleue au survol.
-        public static void DrawButton(Rect rect, string text, bool on)
+        public static void DrawButton(Rect rect, string text, bool on = false)
         {
             if (Themed)
             {

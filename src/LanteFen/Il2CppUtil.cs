@@ -13,7 +13,7 @@ internal static class Il2CppUtil
     /// Damage source check: Il2Cpp keeps its own cast (Il2CppObjectBase),
     /// the C# `as` operator does not see it.
     /// </summary>
-    public static bool IsPlayer(Driller? driller)
+    public static bool IsPlayer(this Driller? driller)
     {
         // A null driller gives false. TryCast gives null when the underlying object is not a
         // Player.

@@ -4,6 +4,11 @@ using UnityEngine;
 namespace LanteFen;
 
 /// <summary>
+/// Colour vision chosen by the player. Another mod stores it as an int, so Normal is 0.
+/// </summary>
+internal enum ColorVision { Normal, Protanopia, Deuteranopia, Tritanopia }
+
+/// <summary>
 /// Colours marking state (good, bad, warning, ore readings…), adapted to
 /// the main forms of colour blindness once a vision other than normal is
 /// chosen. Under normal vision every colour stays the game's own.
