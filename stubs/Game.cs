@@ -53,11 +53,11 @@ public class Game : MonoBehaviour
 
 public class MainMenuController : MonoBehaviour
 {
-    /// <summary>Starts a new run from the saves: the base, the player at the Computer, an empty map.</summary>
+    /// <summary>Starts a new run from the saves: the base, the player beside the Computer, an empty map.</summary>
     public void NewGame()
     {
         var player = new Player();
-        player.transform.position = new Vector3(Game.ComputerPos.x + 0.5f, Game.ComputerPos.y + 0.5f, 0f);
+        player.transform.position = new Vector3(Game.ComputerPos.x - 2.5f, Game.ComputerPos.y + 0.5f, 0f);
         var main = new MainContainer { BuildType = BuildType.Container, Position = new Vector3Int(Game.ComputerPos.x + 1, Game.ComputerPos.y, 0) };
         BlockManager.Instance = new BlockManager();
         BuildManager.Instance = new BuildManager();
