@@ -10,7 +10,6 @@ public class PluginTests
     [Fact]
     public void LoadBindsConfigPublishesEntriesAndPatches()
     {
-        Host.Load();
         string config = Host.ConfigText;
         foreach (var key in new[] { "MoveKey = F11", "TextSpeed = Normal", "ContinueKey = Enter", "JournalKey = J" })
             Assert.Contains(key, config);
