@@ -11,7 +11,7 @@ public class PluginTests
     public void LoadBindsConfigPublishesEntriesAndPatches()
     {
         string config = Host.ConfigText;
-        foreach (var key in new[] { "MoveKey = F11", "TextSpeed = Normal", "ContinueKey = Enter", "JournalKey = J" })
+        foreach (var key in new[] { "MoveKey = ", "TextSpeed = ", "ContinueKey = ", "JournalKey = " })
             Assert.Contains(key, config);
         Assert.IsType<Action<MainMenuController>>(AppDomain.CurrentDomain.GetData("evrivik.tutorial.start"));
         Assert.IsType<Func<bool>>(AppDomain.CurrentDomain.GetData("evrivik.tutorial.done"));

@@ -14,7 +14,11 @@ public class TutorialTests : IDisposable
 {
     static readonly string Backup = Path.Combine(Host.Tutorial, "partie-du-joueur");
 
-    public TutorialTests() => Milo.Speed.Value = TextSpeed.Instantane;
+    public TutorialTests()
+    {
+        Host.AtMenu();
+        Milo.Speed.Value = TextSpeed.Instantane;
+    }
 
     public void Dispose() => Host.AtMenu();
 
