@@ -34,7 +34,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public object Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class MetadataHelper
@@ -197,7 +196,7 @@ namespace BepInEx.Unity.IL2CPP
                 var plugin = (BasePlugin)Activator.CreateInstance(type);
                 plugin.Log = Logger.CreateLogSource(metadata.Name);
                 plugin.Config = new ConfigFile(Path.Combine(Root, "BepInEx", "config", metadata.GUID + ".cfg"), false);
-                Plugins[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = plugin, Location = assembly.Location };
+                Plugins[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = plugin };
                 plugin.Load();
             }
         }

@@ -239,16 +239,11 @@ public class CraftMenu : MonoBehaviour
         },
     };
 
-    public bool isOpen;
     /// <summary>The costs as the menu shows them.</summary>
     public readonly List<string> costItems = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Open()
-    {
-        isOpen = true;
-        RefreshCostItems();
-    }
+    public void Open() => RefreshCostItems();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RefreshCostItems()

@@ -75,7 +75,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -160,15 +160,8 @@ namespace UnityEngine
     {
         Color[] _pixels;
 
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width;
-            this.height = height;
-            _pixels = new Color[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) => _pixels = new Color[width * height];
 
-        public int width { get; }
-        public int height { get; }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
 
@@ -179,15 +172,13 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        public string name { get; private set; }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new() { name = fontname };
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new();
     }
 }
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, Space, Enter, Escape, Backspace, Digit1, J, F11 }
+    public enum Key { None, Enter, Digit1, J, F11 }
 
     public class KeyControl
     {

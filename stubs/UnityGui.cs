@@ -6,11 +6,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used }
+    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, ScrollWheel, Repaint, Layout, Used }
 
     public enum KeyCode { None = 0, Backspace = 8, Return = 13, Escape = 27, A = 97, KeypadEnter = 271 }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
 
     public class Event
     {

@@ -128,12 +128,16 @@ public class GuiTests : IDisposable
         LayoutEdit.Update(UnityEngine.InputSystem.Key.F11);   // a second mod, same frame
         Assert.True(LayoutEdit.Active);
         Assert.Equal((true, CursorLockMode.None), (Cursor.visible, Cursor.lockState));
+        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, GUIStyle());   // a second mod, same frame
         Assert.Single(Engine.Screen, d => d.Text.Contains("Move mode"));
-        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, GUIStyle());
-        Event.current = new Event { type = EventType.Layout };
+        AppDomain.CurrentDomain.SetData("evrivik.layout.bannerframe", null);
         Engine.Screen.Clear();
+        Event.current = new Event { type = EventType.Layout };
         LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, GUIStyle());
         Assert.Empty(Engine.Screen);
+        Event.current = new Event { type = EventType.Repaint };
+        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, GUIStyle());
+        Assert.Single(Engine.Screen);
 
         Host.Frames(1, UnityEngine.InputSystem.Key.F11);
         Assert.False(LayoutEdit.Active);
