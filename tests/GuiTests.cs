@@ -122,29 +122,28 @@ public class GuiTests : IDisposable
     [Fact]
     public void MoveModeTogglesOncePerFrameFreesTheCursorAndDrawsOneBannerOnRepaint()
     {
+        var style = new GUIStyle();
         Cursor.visible = false;
         Cursor.lockState = CursorLockMode.Locked;
         Host.Frames(1, UnityEngine.InputSystem.Key.F11);
         LayoutEdit.Update(UnityEngine.InputSystem.Key.F11);   // a second mod, same frame
         Assert.True(LayoutEdit.Active);
         Assert.Equal((true, CursorLockMode.None), (Cursor.visible, Cursor.lockState));
-        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, GUIStyle());   // a second mod, same frame
+        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, style);   // a second mod, same frame
         Assert.Single(Engine.Screen, d => d.Text.Contains("Move mode"));
         AppDomain.CurrentDomain.SetData("evrivik.layout.bannerframe", null);
         Engine.Screen.Clear();
         Event.current = new Event { type = EventType.Layout };
-        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, GUIStyle());
+        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, style);
         Assert.Empty(Engine.Screen);
         Event.current = new Event { type = EventType.Repaint };
-        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, GUIStyle());
+        LayoutEdit.DrawBanner(UnityEngine.InputSystem.Key.F11, style);
         Assert.Single(Engine.Screen);
 
         Host.Frames(1, UnityEngine.InputSystem.Key.F11);
         Assert.False(LayoutEdit.Active);
         Assert.Equal((false, CursorLockMode.Locked), (Cursor.visible, Cursor.lockState));
     }
-
-    static GUIStyle GUIStyle() => new();
 
     [Fact]
     public void AMovableBoxReadsItsPlaceClampsADragToTheScreenAndSavesOnRelease()

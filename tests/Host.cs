@@ -43,11 +43,15 @@ internal static class Host
         File.WriteAllText(Path.Combine(Saves, "notes.txt"), "other");
     }
 
+    /// <summary>Calls the published start with the main menu, as the suite's main-menu mod does.</summary>
+    public static void Launch() =>
+        ((Action<MainMenuController>)AppDomain.CurrentDomain.GetData("evrivik.tutorial.start"))(new MainMenuController());
+
     /// <summary>Starts the tutorial from the menu and fills the run's map: dirt, then ores on layers 1 and 2, one tile on layer 3.</summary>
     public static Game Start()
     {
         AtMenu();
-        ((Action<MainMenuController>)AppDomain.CurrentDomain.GetData("evrivik.tutorial.start"))(new MainMenuController());
+        Launch();
         for (int y = Top; y > Top - 30; y--)
             for (int x = 0; x < Const.MapWidth; x++)
                 BlockManager.Instance.tiles[new Vector3Int(x, y, 0)] = new Tile { layer = 1 + (Top - y) / 10, ResourceType = ResourceType.Stone };

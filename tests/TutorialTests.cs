@@ -260,7 +260,7 @@ public class TutorialTests : IDisposable
         Host.AtMenu();
         Directory.CreateDirectory(Host.Tutorial);
         File.WriteAllText(Backup, "in the way");
-        ((Action<MainMenuController>)AppDomain.CurrentDomain.GetData("evrivik.tutorial.start"))(new MainMenuController());
+        Host.Launch();
         Assert.Null(Game.Instance);
         AssertPlayersSavesBack();
 
