@@ -57,6 +57,12 @@ public class SharedTests
 
         CraftCosts.AddRecipe(BuildType.Drill, (ResourceType.IronIngot, 3), (ResourceType.Coal, 1));
         Assert.Equal("3,1", Costs(BuildType.Drill));
+        menu.Open();
+        CraftCosts.AddRecipe(BuildType.Drill, (ResourceType.IronIngot, 10), (ResourceType.Coal, 2));
+        CraftCosts.RegisterDiscount("a", () => 0.5f);
+        menu.Open();
+        Assert.Equal("5,1", Costs(BuildType.Drill));
+        Clear("evrivik.craft.providers");
     }
 
     [Fact]

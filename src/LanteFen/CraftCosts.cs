@@ -144,9 +144,9 @@ internal static class CraftCosts
         // are rewritten.
         bool changed = !Mathf.Approximately(factor, _appliedFactor);
 
-        // A recipe whose length no longer matches its snapshot gets a fresh
-        // snapshot of the game's own values (whatever the factor), so it is
-        // never read out of range.
+        // A recipe whose length no longer matches its snapshot, or that AddRecipe
+        // replaced, gets a fresh snapshot of its current values (whatever the
+        // factor), so it is never read out of range.
         for (int i = 0; i < MaxBuildId; i++)
         {
             BuildType type = (BuildType)i;
@@ -205,5 +205,7 @@ internal static class CraftCosts
         }
 
         costs[type] = list;
+        // The old snapshot belongs to the replaced recipe: the next Sync snapshots this one.
+        Originals.Remove((int)type);
     }
 }
