@@ -302,7 +302,7 @@ internal class EvrivikLayout
         else { GUI.Box(track, GUIContent.none); GUI.Box(knob, GUIContent.none); }
         Event e = Event.current;
         // After a press, the slider keeps tracking the mouse even outside its rect, until MouseUp.
-        if (e.type == EventType.MouseDown && EvrivikGui.Contains(r, e.mousePosition)) { _activeSlider = key; EvrivikGui.Use(e); }
+        if (GUI.enabled && e.type == EventType.MouseDown && EvrivikGui.Contains(r, e.mousePosition)) { _activeSlider = key; EvrivikGui.Use(e); }
         else if (e.type == EventType.MouseUp && _activeSlider == key) { _activeSlider = null; EvrivikGui.Use(e); }
         // Use turns a consumed MouseDown into Used. Accepting Used lets the value jump to the
         // click point on the same pass.
@@ -323,7 +323,7 @@ internal class EvrivikLayout
         Event e = Event.current;
         if (e.type == EventType.MouseDown)
         {
-            if (EvrivikGui.Contains(r, e.mousePosition)) { _focusedField = key; focused = true; EvrivikGui.Use(e); }
+            if (GUI.enabled && EvrivikGui.Contains(r, e.mousePosition)) { _focusedField = key; focused = true; EvrivikGui.Use(e); }
             else if (focused) { _focusedField = null; focused = false; }
         }
         value = value ?? "";
