@@ -28,7 +28,7 @@ internal static class Milo
     /// </summary>
     private const int CharsPerLine = 46;
 
-    // ===== CONFIG (bind dans Plugin.Awake) =====
+    // ===== CONFIG (bind dans Plugin.Load) =====
     internal static ConfigEntry<TextSpeed> Speed = null!;
     internal static ConfigEntry<Key> ContinueKey = null!;
     internal static ConfigEntry<Key> JournalKey = null!;
@@ -88,13 +88,13 @@ internal static class Milo
         _line = new Line { Fr = fr, En = en, Label = label };
         Start();
         // The journal keeps the text in the language active when it was said.
-        Journal.Add($"<color=#{Plugin_Hex(Rose)}><b>Milo</b></color>  {_line.Text}");
+        Journal.Add($"<color=#{ToHex(Rose)}><b>Milo</b></color>  {_line.Text}");
     }
 
     /// <summary>
     /// The inverse of Hex: it writes RRGGBB for rich-text color tags.
     /// </summary>
-    private static string Plugin_Hex(Color c) => $"{Mathf.RoundToInt(c.r * 255):X2}{Mathf.RoundToInt(c.g * 255):X2}{Mathf.RoundToInt(c.b * 255):X2}";
+    private static string ToHex(Color c) => $"{Mathf.RoundToInt(c.r * 255):X2}{Mathf.RoundToInt(c.g * 255):X2}{Mathf.RoundToInt(c.b * 255):X2}";
 
     private static void Start()
     {

@@ -227,11 +227,11 @@ namespace LanteFen
                 bool hover = GUI.enabled && Event.current != null && Contains(rect, Event.current.mousePosition);
                 // The caller's tint is saved and restored, so dimming does not leak into later
                 // controls.
-                Color premult = GUI.color;
+                Color savedColor = GUI.color;
                 if (!GUI.enabled)
                 {
                     // A disabled themed button is drawn at 40% of the current alpha.
-                    GUI.color = premult * new Color(1f, 1f, 1f, 0.4f);
+                    GUI.color = savedColor * new Color(1f, 1f, 1f, 0.4f);
                 }
 
                 GUI.Box(rect, text, ButtonStyle(on, hover));
@@ -242,7 +242,7 @@ namespace LanteFen
 
                 // The blue border shows on hover only while the button is off.
                 DrawFrame(rect, hover && !on);
-                GUI.color = premult;
+                GUI.color = savedColor;
                 return;
             }
 
@@ -257,18 +257,18 @@ namespace LanteFen
             }
 
             bool pointerOn = GUI.enabled && Event.current != null && Contains(rect, Event.current.mousePosition);
-            Color premultiplied = GUI.color;
+            Color callerColor = GUI.color;
             if (on)
             {
-                GUI.color = premultiplied * new Color(0.65f, 0.9f, 1f, 1f);
+                GUI.color = callerColor * new Color(0.65f, 0.9f, 1f, 1f);
             }
             else if (!GUI.enabled)
             {
-                GUI.color = premultiplied * new Color(1f, 1f, 1f, 0.5f);
+                GUI.color = callerColor * new Color(1f, 1f, 1f, 0.5f);
             }
 
             GUI.Box(rect, text, on ? _buttonOn : (pointerOn ? _buttonHover : _button));
-            GUI.color = premultiplied;
+            GUI.color = callerColor;
         }
 
         // Case à cocher : petite boîte, une marque à l'intérieur si actif.

@@ -27,10 +27,10 @@ namespace LanteFen
                 // Registering an id again replaces its earlier functions.
                 providers[id] = bonus;
                 AppDomain.CurrentDomain.SetData(ProvidersKey, providers);
-                var active_ = AppDomain.CurrentDomain.GetData(ActiveKey)
+                var activeChecks = AppDomain.CurrentDomain.GetData(ActiveKey)
                     as Dictionary<string, Func<bool>> ?? new Dictionary<string, Func<bool>>();
-                active_[id] = active;
-                AppDomain.CurrentDomain.SetData(ActiveKey, active_);
+                activeChecks[id] = active;
+                AppDomain.CurrentDomain.SetData(ActiveKey, activeChecks);
             }
         }
 
