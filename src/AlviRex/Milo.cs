@@ -226,9 +226,9 @@ internal static class Milo
         // centres on screen.
         float px = head.z > 0 ? head.x : Screen.width / 2f;
         float py = head.z > 0 ? Screen.height - head.y : Screen.height / 2f;
-        // 260 is half of Width, which centres the box over the head while keeping it 12 px inside
+        // Going back half of Width centres the box over the head, while keeping it 12 px inside
         // the screen.
-        float x = Mathf.Clamp(px - 260f, 12f, Screen.width - Width - 12f);
+        float x = Mathf.Clamp(px - Width / 2f, 12f, Screen.width - Width - 12f);
         float y = Mathf.Clamp(py - Pad - height, 12f, Screen.height - height - Pad - 12f);
         var r = new Rect(x, y, Width, height);
 
@@ -346,14 +346,14 @@ internal static class Milo
                 378947,                                 // id de fenêtre unique
                 new Rect((Screen.width - 620f) / 2f, 60f, 620f, 460f),
                 () => Lang.Pick("Journal de Milo", "Milo's log")
-                    + $"  <color=#AEB8C8><size=12>[{JournalKey.Value}]</size></color>",
+                    + $"  <color=#{EvrivikGui.MutedHex}><size=12>[{JournalKey.Value}]</size></color>",
                 ui =>
                 {
                     // The scroll area fills what is left of a 450 px content height below what is
                     // already laid out.
                     ui.BeginScroll(450 - ui.Bottom, "milo.journal");
                     if (Journal.Count == 0)
-                        ui.Label($"<color=#AEB8C8>{Lang.Pick("Milo n'a encore rien dit.", "Milo hasn't said anything yet.")}</color>", -1);
+                        ui.Label($"<color=#{EvrivikGui.MutedHex}>{Lang.Pick("Milo n'a encore rien dit.", "Milo hasn't said anything yet.")}</color>", -1);
                     // The newest line is listed first.
                     for (int i = Journal.Count - 1; i >= 0; i--)
                         ui.Label(string.Join("\n", Wrap(Journal[i], 70)), -1);

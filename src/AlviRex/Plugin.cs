@@ -68,7 +68,7 @@ namespace AlviRex
             {
                 string name = System.IO.Path.GetFileName(file);
                 // Only these names move; other files in the save folder stay in place throughout.
-                if (name == "game.save" || name == "persistent.save" || name.StartsWith("evrivik_", StringComparison.Ordinal))
+                if (name == "game.save" || name == "persistent.save" || name.StartsWith(SaveSlotApi.Prefix, StringComparison.Ordinal))
                     yield return file;
             }
         }

@@ -195,7 +195,7 @@ internal class EvrivikLayout
     {
         GUI.Label(Next(-1f, 28f), "<size=17><b>" + text + "</b></size>", EvrivikGui.Label);
         if (hint != null)
-            Label($"<color=#{(EvrivikGui.Themed ? "AEB8C8" : "999999")}>{hint}</color>", -1f);
+            Label($"<color=#{(EvrivikGui.Themed ? EvrivikGui.MutedHex : "999999")}>{hint}</color>", -1f);
     }
 
     /// <summary>Repère un clic sans le dessiner : l'appelant peut dessiner comme il veut (rangées d'audios). Rend la position relative au coin.</summary>

@@ -140,7 +140,7 @@ internal static class GameInstance
                 string name = Path.GetFileName(file);
                 // Only the persistent save and files starting with "evrivik_" are copied. game.save is
                 // not.
-                if (name == "persistent.save" || name.StartsWith("evrivik_", StringComparison.Ordinal))
+                if (name == "persistent.save" || name.StartsWith(SaveSlotApi.Prefix, StringComparison.Ordinal))
                 {
                     File.Copy(file, Path.Combine(directory, name), true);
                 }
