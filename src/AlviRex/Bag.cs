@@ -36,7 +36,7 @@ namespace AlviRex
             var from = game.player.transform.position;
             // The main container is proposed even when full; it is the starting candidate.
             Vector3? best = game.mainContainer != null
-                ? (Vector3?)new Vector3(game.mainContainer.Position.x + 0.5f, game.mainContainer.Position.y + 0.5f, 0f)
+                ? new Vector3(game.mainContainer.Position.x + 0.5f, game.mainContainer.Position.y + 0.5f, 0f)
                 : null;
             float bestD = best.HasValue ? (best.Value - from).sqrMagnitude : float.MaxValue;
             var bm = BuildManager.Instance;

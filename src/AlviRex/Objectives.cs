@@ -115,7 +115,7 @@ namespace AlviRex
             Add("Dépose 1 lingot de fer et 1 de cuivre dans le conteneur", "Deposit 1 iron and 1 copper ingot in the container",
                 "Le conteneur principal est à la base : ce que tu y déposes est converti en points au Computer à la fin de chaque run.", "The main container is at the base: what you deposit is converted into points at the Computer after each run.",
                 () => Ingots(G?.mainContainer, ResourceType.IronIngot) >= 1 && Ingots(G?.mainContainer, ResourceType.CopperIngot) >= 1, null,
-                () => G != null && G.mainContainer != null ? Center(G.mainContainer.Position) : (Vector3?)null);
+                () => G != null && G.mainContainer != null ? Center(G.mainContainer.Position) : null);
             Add("Gagne un niveau et choisis une perk", "Level up and pick a perk",
                 "Miner donne de l'XP. À chaque niveau, tu choisis une perk (bonus pour la run en cours).", "Mining gives XP. At each level you pick a perk (a bonus for the current run).",
                 () => Progress.PerkChosen);

@@ -39,7 +39,7 @@ namespace LanteFen
                 // _needed comes from the previous frame's layout, and the window only grows. A
                 // screen of 720 with 500 needed moves y from 400 up to 220.
                 Rect = new Rect(Rect.x, Math.Min(Rect.y, Math.Max(0f, Screen.height - _needed)),
-                    Rect.width, Math.Min(_needed, (float)Screen.height));
+                    Rect.width, Math.Min(_needed, Screen.height));
             }
 
             // GUI.Window returns the rect after any drag, so the result is written back to keep
