@@ -1,4 +1,4 @@
-using HarmonyX = HarmonyLib;
+using HarmonyLib;
 using LanteFen;
 using UnityEngine;
 
@@ -17,7 +17,7 @@ namespace AlviRex
     }
 
     // Profondeur plafonnée : rien sous la deuxième couche.
-    [HarmonyX.HarmonyPatch(typeof(BlockManager), nameof(BlockManager.ModifyTileDurability))]
+    [HarmonyPatch(typeof(BlockManager), nameof(BlockManager.ModifyTileDurability))]
     internal static class LayerLimitPatch
     {
         static bool Prefix(BlockManager __instance, Vector3Int position, ref bool __result)
@@ -40,7 +40,7 @@ namespace AlviRex
     }
 
     // Le gain d'XP du joueur est plafonné : le niveau ne dépasse pas 5.
-    [HarmonyX.HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.AddXP))]
+    [HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.AddXP))]
     internal static class XpCapPatch
     {
         /// <summary>
@@ -50,7 +50,7 @@ namespace AlviRex
         static bool Prefix(RunXPManager __instance) => !Rules.On || __instance._level < Rules.MaxLevel;
     }
 
-    [HarmonyX.HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.ApplyXP))]
+    [HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.ApplyXP))]
     internal static class XpApplyCapPatch
     {
         /// <summary>
@@ -59,7 +59,7 @@ namespace AlviRex
         static bool Prefix(RunXPManager __instance) => !Rules.On || __instance._level < Rules.MaxLevel;
     }
 
-    [HarmonyX.HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.LevelUp))]
+    [HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.LevelUp))]
     internal static class LevelCapPatch
     {
         /// <summary>
@@ -70,7 +70,7 @@ namespace AlviRex
     }
 
     // Le compteur de minerais ne compte que ceux minés par le joueur.
-    [HarmonyX.HarmonyPatch(typeof(BlockManager), nameof(BlockManager.ModifyTileDurability))]
+    [HarmonyPatch(typeof(BlockManager), nameof(BlockManager.ModifyTileDurability))]
     internal static class MiningScopePatch
     {
         /// <summary>
@@ -96,7 +96,7 @@ namespace AlviRex
     }
 
     // Un bloc cassé par le joueur compte pour le premier objectif.
-    [HarmonyX.HarmonyPatch(typeof(BlockManager), nameof(BlockManager.ModifyTileDurability))]
+    [HarmonyPatch(typeof(BlockManager), nameof(BlockManager.ModifyTileDurability))]
     internal static class BlocksPatch
     {
         /// <summary>
@@ -111,7 +111,7 @@ namespace AlviRex
     }
 
     // Choisir une perk valide le dernier objectif.
-    [HarmonyX.HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.ChoosePerk))]
+    [HarmonyPatch(typeof(RunXPManager), nameof(RunXPManager.ChoosePerk))]
     internal static class PerkPatch
     {
         static void Postfix()
@@ -120,7 +120,7 @@ namespace AlviRex
         }
     }
 
-    [HarmonyX.HarmonyPatch(typeof(Player), nameof(Player.GiveResource))]
+    [HarmonyPatch(typeof(Player), nameof(Player.GiveResource))]
     internal static class MinedPatch
     {
         static void Postfix(ResourceType resourceType, int quantity)
